@@ -327,7 +327,7 @@ public sealed class Plan
 		}
 		// HDR is kept only if a 10-bit encoder exists for this codec and hardware choice;
 		// otherwise it is tone mapped, never passed through as 8-bit.
-		bool keepHdr = hdr && recipe.Hdr == HdrChoice.Keep && recipe.Codec != Codec.H264 && Encoders.Pick(recipe.Codec, recipe.Hardware, true) != null;
+		bool keepHdr = hdr && recipe.Hdr == HdrChoice.KeepIfPossible && recipe.Codec != Codec.H264 && Encoders.Pick(recipe.Codec, recipe.Hardware, true) != null;
 		p.TenBit = keepHdr;
 		p.HdrKept = keepHdr;
 		p.ToneMapped = hdr && !keepHdr;

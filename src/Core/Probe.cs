@@ -197,7 +197,7 @@ public static class Probe
                       : info.PixFmt.Contains("p12") || info.PixFmt.Contains("12le") ? 12
                       : info.PixFmt.Contains("p16") || info.PixFmt.Contains("16le") ? 16 : 8;
         var trc = Str(v, "color_transfer");
-        info.Hdr = trc == "smpte2084" ? HdrKind.Hdr10 : trc == "arib-std-b67" ? HdrKind.Hlg : HdrKind.None;
+        info.Hdr = trc == "smpte2084" ? HdrKind.Pq : trc == "arib-std-b67" ? HdrKind.Hlg : HdrKind.None;
         var order = Str(v, "field_order");
         info.Interlaced = order is "tt" or "bb" or "tb" or "bt";
 

@@ -55,6 +55,14 @@ public static partial class RecycleBin
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHFileOperationW(ref SHFILEOPSTRUCT op);
 
+    /// <summary>Whether the drive the path is on has a Recycle Bin: the shell is asked about its root.</summary>
+    public static bool Covers(string path)
+    {
+        var info = new SHQUERYRBINFO { cbSize = (uint)Marshal.SizeOf<SHQUERYRBINFO>() };
+        try { return SHQueryRecycleBinW(Path.GetPathRoot(Path.GetFullPath(path)), ref info) == 0; }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return false; }
+    }
+
     // Asking whether a root has one at all, without which Squeeze would say it
     // had sent the video somewhere it could not have gone.
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]

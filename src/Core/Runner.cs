@@ -229,7 +229,7 @@ public static class Runner
 		}
 		Proc.Result r = await Proc.Run(Paths.Ffmpeg,
 			new List<string> { "-v", "error", "-nostdin", "-xerror", "-i", file, "-map", "0", "-c", "copy", "-f", "null", "-" },
-			cancel, timeoutMs: 30 * 60 * 1000, useEverything: !UseEverything);
+			cancel, timeoutMs: 30 * 60 * 1000, useEverything: UseEverything);
 		return r.Code == 0 && r.Err.Trim().Length == 0 ? null : "the result cannot be read through to its end (" + r.LastError + ")";
 
 		async Task<string> Decode(double from, double length, bool all)
@@ -251,7 +251,7 @@ public static class Runner
 				a.AddRange(["-map", "0:a"]);
 			}
 			a.AddRange(["-f", "null", "-"]);
-			Proc.Result d = await Proc.Run(Paths.Ffmpeg, a, cancel, timeoutMs: all ? 6 * 60 * 60 * 1000 : 180_000, useEverything: !UseEverything);
+			Proc.Result d = await Proc.Run(Paths.Ffmpeg, a, cancel, timeoutMs: all ? 6 * 60 * 60 * 1000 : 180_000, useEverything: UseEverything);
 			return d.Code == 0 && d.Err.Trim().Length == 0 ? null : "the result does not decode cleanly (" + (d.LastError.Length > 0 ? d.LastError : "the decoder stopped") + ")";
 		}
 	}
@@ -394,7 +394,7 @@ public static class Runner
 		{
 			int shown = attempt;
 			result.Attempts = attempt;
-			Encoded enc = await Encode(plan.Args(part, bitrate: bitrate), plan.Duration, control, control.Token, (fraction, speed, fps) =>
+			Encoded enc = await Encode(plan.Args(part, videoBitrate: bitrate), plan.Duration, control, control.Token, (fraction, speed, fps) =>
 				report?.Invoke(new Progress { Fraction = fraction, Speed = speed, Fps = fps, Attempt = shown, Stage = shown == 1 ? "" : shown == 2 ? "Second attempt, to land under the limit" : "Third attempt" }));
 			encodeTime += enc.Took;
 			cpuTime += enc.Cpu;
@@ -577,7 +577,7 @@ public static class Runner
 		at = Math.Clamp(at, plan.Start, Math.Max(plan.Start, plan.Start + plan.Duration - seconds));
 		seconds = Math.Min(seconds, plan.Duration);
 		string dest = Paths.NewTemp(plan.Recipe.Extension);
-		Encoded enc = await Encode(plan.Args(dest, window: (at, seconds)), seconds, null, cancel, (f, _, _) => progress?.Invoke(f));
+		Encoded enc = await Encode(plan.Args(dest, sample: (at, seconds)), seconds, null, cancel, (f, _, _) => progress?.Invoke(f));
 		cancel.ThrowIfCancellationRequested();
 		if (enc.Code != 0 || !File.Exists(dest))
 		{
