@@ -27,11 +27,15 @@ public sealed class World : IDisposable
         }
         Environment.SetEnvironmentVariable("SQUEEZE_ENGINE_DIR", engine);
         Environment.SetEnvironmentVariable("SQUEEZE_DATA_DIR", Path.Combine(Root, "data"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg"));
+        // The Recycle Bin stand-in is native code, which reads the process's own environment.
+        setenv("XDG_DATA_HOME", Path.Combine(Root, "xdg"), 1);
         Db = new Db();
         Session.Init(Db);
         Encoders.Detect(Db).GetAwaiter().GetResult();
     }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>A short test video made with ffmpeg's own sources: a moving pattern, with a tone unless told otherwise.</summary>
     public static string Video(string name, double seconds = 2, string size = "320x240", bool sound = true, string? folder = null, string extra = "")
