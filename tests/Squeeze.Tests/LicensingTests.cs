@@ -12,14 +12,7 @@ public sealed class LicensingTests : IDisposable
 {
     private const string TrialKey = @"Software\Mint\squeeze";
 
-    public LicensingTests()
-    {
-        // The shared fixture normally sets this for the whole run; this only covers a run
-        // without it, so no test ever reads or writes the real data folder.
-        if (Environment.GetEnvironmentVariable("SQUEEZE_DATA_DIR") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("SQUEEZE_DATA_DIR", Directory.CreateTempSubdirectory("squeeze-").FullName);
-        NewInstallation();
-    }
+    public LicensingTests() => NewInstallation();
 
     // Each test starts, and leaves the next one, with a trial begun just now.
     public void Dispose() => NewInstallation();
@@ -46,14 +39,30 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void TrialBegunFifteenDaysAgoHasEnded()
+    public async Task TrialBegunFifteenDaysAgoHasEndedAndNothingIsAddedOrRun()
     {
-        using (var key = Registry.CurrentUser.CreateSubKey(TrialKey))
-            key.SetValue("TrialStarted", DateTimeOffset.UtcNow.AddDays(-15).ToString("o", CultureInfo.InvariantCulture));
-        Licensing.Reload();
+        var allowed = Session.Allowed;
+        Session.Allowed = () => Licensing.Full;   // as App sets it
+        try
+        {
+            Session.Clear();
+            var waiting = Assert.Single(await Session.Add([World.Video("before-the-end.webm", 1)]));
 
-        Assert.Equal(LicenceState.TrialExpired, Licensing.Status.State);
-        Assert.False(Licensing.Full);
+            using (var key = Registry.CurrentUser.CreateSubKey(TrialKey))
+                key.SetValue("TrialStarted", DateTimeOffset.UtcNow.AddDays(-15).ToString("o", CultureInfo.InvariantCulture));
+            Licensing.Reload();
+
+            Assert.Equal(LicenceState.TrialExpired, Licensing.Status.State);
+            Assert.False(Licensing.Full);
+            Assert.Empty(await Session.Add([World.Video("after-the-end.webm", 1)]));
+            Assert.Null(await Session.Run(null!));
+            Assert.Equal(ItemState.Waiting, waiting.State);
+        }
+        finally
+        {
+            Session.Allowed = allowed;
+            Session.Clear();
+        }
     }
 
     [Fact]
