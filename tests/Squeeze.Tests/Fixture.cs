@@ -58,3 +58,19 @@ public sealed class World : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Each test starts with an empty list and a VP9 recipe, and puts back what it changed.</summary>
+public abstract class CleanSession : IDisposable
+{
+    protected CleanSession()
+    {
+        Session.Clear();
+        Session.SetRecipe(JobTests.Vp9(), "");
+    }
+
+    public void Dispose()
+    {
+        Session.Clear();
+        Runner.FreeSpaceOf = Runner.FreeSpace;
+    }
+}

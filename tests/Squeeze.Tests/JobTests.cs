@@ -5,20 +5,8 @@ namespace Squeeze.Tests;
 
 /// <summary>One short test a Core job (shared/JOBS.md), through the program's own code as the window drives it.</summary>
 [Collection("Squeeze")]
-public sealed class JobTests : IDisposable
+public sealed class JobTests : CleanSession
 {
-    public JobTests()
-    {
-        Session.Clear();
-        Session.SetRecipe(Vp9(), "");
-    }
-
-    public void Dispose()
-    {
-        Session.Clear();
-        Runner.FreeSpaceOf = Runner.FreeSpace;
-    }
-
     internal static Recipe Vp9(GoalKind goal = GoalKind.Size, double mb = 0.4) =>
         new() { Goal = goal, TargetMb = mb, Codec = Codec.Vp9, Container = ContainerKind.Webm, Speed = SpeedKind.Fast };
 

@@ -6,20 +6,8 @@ namespace Squeeze.Tests;
 
 /// <summary>The rules and error paths the jobs rest on.</summary>
 [Collection("Squeeze")]
-public sealed class RuleTests : IDisposable
+public sealed class RuleTests : CleanSession
 {
-    public RuleTests()
-    {
-        Session.Clear();
-        Session.SetRecipe(Vp9(), "");
-    }
-
-    public void Dispose()
-    {
-        Session.Clear();
-        Runner.FreeSpaceOf = Runner.FreeSpace;
-    }
-
     static MediaInfo Info(int w, int h, double seconds, long bytes) => new()
     {
         Path = "clip.mp4", Width = w, Height = h, CodedWidth = w, CodedHeight = h, Fps = 30, Duration = seconds,
