@@ -50,7 +50,8 @@ public partial class App : Application
             // The skipped value may itself start with "--"; stepping past it here keeps it from
             // being read as an option.
             if (Valued.Contains(args[i])) { i++; continue; }
-            if (!args[i].StartsWith("--", StringComparison.Ordinal) && args[i].Length > 0) files.Add(args[i]);
+            // "-ToastActivated" is how Windows starts Squeeze from its notification; it names no video.
+            if (!args[i].StartsWith("--", StringComparison.Ordinal) && args[i].Length > 0 && args[i] != "-ToastActivated") files.Add(args[i]);
         }
         return files;
     }
@@ -169,6 +170,12 @@ public partial class App : Application
         };
         // Closing the window ends the process.
         _window.Closed += (_, _) => Shutdown();
+
+        // The presets are exported through the trial-ended screen, as its button would, when the
+        // window is locked; the screen's message says where they went, or why not.
+        if (Arg("--lock-export") is { } exportTo && _window.Locked && _window.Content is TrialEndedScreen screen)
+            try { Directory.CreateDirectory(exportTo); Log.Write("Lock export: " + screen.ExportTo(exportTo)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { Log.Write("Lock export: could not save there: " + ex.Message); }
 
         if (shot != null)
         {

@@ -92,11 +92,11 @@ public sealed class HistoryPage : PageBase
                 // Ignored while a queue is running, so the current settings and list are not
                 // replaced mid-run.
                 if (!Session.Allowed() || Session.Running) return;
-                Session.SetRecipe(recipe, h.Label, reset: true);
+                Session.SetRecipe(recipe, h.Label, edited: false);
                 Kit.Navigate?.Invoke("Videos");
                 // Each added item gets a clone of the stored edits, so changes on the Videos page
                 // do not alter this history entry's copy.
-                if (File.Exists(source)) await Session.Add(source, false, _ =>
+                if (File.Exists(source)) await Session.Add([source], false, _ =>
                     (null, edits.Clone()));
                 Session.Say($"Loaded the settings used on {h.Name} on {Fmt.Local(h.Ts):d MMM yyyy}.");
             };

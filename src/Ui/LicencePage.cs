@@ -127,12 +127,12 @@ public sealed class LicencePage : PageBase
         _state.Text = Licensing.ShortLabel(status);
         // Green for a valid licence, accent for a trial still able to run, and the warning colour
         // when nothing can run.
-        _state.Foreground = status.State == LicenceState.Valid ? Kit.Good
+        _state.Foreground = status.State == LicenceState.Licensed ? Kit.Good
                           : status.CanRun ? Kit.Accent : Kit.Watch;
         _message.Text = status.State switch
         {
             LicenceState.Trial => "Everything works during the trial, with no watermark on anything Squeeze writes. After it ends, Squeeze stops working until a licence key is entered; your pictures, presets and history are kept.",
-            LicenceState.Expired => "The trial has ended. Enter a licence key to carry on.",
+            LicenceState.TrialExpired => "The trial has ended. Enter a licence key to carry on.",
             _ => status.Message,
         };
         var lines = new List<string>();
@@ -210,7 +210,7 @@ public sealed class LicencePage : PageBase
         switch (result.Outcome)
         {
             case CheckOutcome.Confirmed: Say("Confirmed with the licence server just now."); break;
-            case CheckOutcome.Offline:
+            case CheckOutcome.ServerUnavailable:
                 Say("The licence server could not be reached, so nothing changed.", problem: true);
                 break;
             case CheckOutcome.Refused:

@@ -138,8 +138,8 @@ public sealed class SettingsPage : PageBase
         }
 
         var summary = Encoders.Summary();
-        _encoders.SetRows(summary.Select(r => new[] { r.Format, r.Encoders }).ToList(),
-            (row, col) => col == 0 ? Kit.Fg : summary[row].Working ? Kit.Good : Kit.Watch,
+        _encoders.SetRows(summary.Select(r => new[] { r.Label, r.Value }).ToList(),
+            (row, col) => col == 0 ? Kit.Fg : summary[row].Ok ? Kit.Good : Kit.Watch,
             "Nothing to show yet.");
 
         // Lists every encoder that was tried and failed, with the error it gave.

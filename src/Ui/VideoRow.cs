@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -67,7 +68,7 @@ internal sealed class VideoRow : Grid
         Children.Add(buttons);
 
         _edit.Click += (_, _) => page.Edit(item);
-        _sample.Click += (_, _) => page.OpenSample(item, whole: true);
+        _sample.Click += (_, _) => page.OpenSample(item, show: true);
         // The click checks the output path again, since the button's visibility is set only when
         // Update runs.
         _reveal.Click += (_, _) => { var output = item.Result?.Output; if (!string.IsNullOrEmpty(output)) Kit.Reveal(output); };
@@ -84,7 +85,7 @@ internal sealed class VideoRow : Grid
 
         var parts = new List<string>
         {
-            Fmt.Clock(info.Duration, decimals: false),
+            Fmt.Clock(info.Duration, tenths: false),
             $"{info.Width} × {info.Height}",
             Fmt.Fps(info.Fps) + (info.Vfr ? " (variable)" : ""),
             info.CodecLabel,
@@ -94,7 +95,7 @@ internal sealed class VideoRow : Grid
         };
         // Index 4 puts the HDR label right after the codec label, before the container, which
         // relies on the list order above.
-        if (info.Hdr != Hdr.Sdr) parts.Insert(4, info.HdrLabel);
+        if (info.Hdr != HdrKind.None) parts.Insert(4, info.HdrLabel);
         if (info.Audio.Count > 1) parts.Add($"{info.Audio.Count} sound tracks");
         else if (info.Audio.Count == 0) parts.Add("no sound");
         if (info.Subtitles.Count > 0) parts.Add(Fmt.Count(info.Subtitles.Count, "subtitle track", "subtitle tracks"));
@@ -167,9 +168,9 @@ internal sealed class VideoRow : Grid
         _edit.Visibility = _sample.Visibility = waiting && !item.HasProblem ? Visibility.Visible : Visibility.Collapsed;
         _sample.IsEnabled = item.Plan is { Problem: null };
         _reveal.Visibility = item.Result is { Output.Length: > 0 } ? Visibility.Visible : Visibility.Collapsed;
-        // Requeue is offered for any finished, failed or stopped video, and for a skipped one only
+        // Requeue is offered for any finished, failed or kept video, and for a skipped one only
         // when the skip was not caused by a problem.
-        _again.Visibility = item.State is ItemState.Done or ItemState.Failed or ItemState.Stopped || (item.State == ItemState.Skipped && !item.HasProblem) ? Visibility.Visible : Visibility.Collapsed;
+        _again.Visibility = item.State is ItemState.Done or ItemState.Failed or ItemState.Kept || (item.State == ItemState.Skipped && !item.HasProblem) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Update just the progress part.</summary>

@@ -285,7 +285,7 @@ public sealed class VideosPage : PageBase
         ShowState();
         if (_quiet) return;
         // One unremarkable video needs no report.
-        bool anything = licenceEnded || results.Count > 1 || results.Any(r => r.Verdict != Verdict.Applied || r.TargetMissed || r.Notes.Count > 0);
+        bool anything = licenceEnded || results.Count > 1 || results.Any(r => r.Verdict != Verdict.Done || r.TargetMissed || r.Notes.Count > 0);
         // Even when the licence has ended, an empty result list shows no summary.
         if (!anything || results.Count == 0) return;
         SummaryDialog.Show(Window.GetWindow(this), results, licenceEnded);

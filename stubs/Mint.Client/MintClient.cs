@@ -2,6 +2,7 @@
 // the members Squeeze calls. Its server always refuses: no key activates, no check confirms,
 // no update is offered, and no network call is ever made. Only the trial runs for real.
 using System.Globalization;
+using System.IO;
 using Microsoft.Win32;
 
 namespace Mint.Client;
