@@ -427,7 +427,7 @@ public static class Session
 
     /// <summary>Runs the queue, waiting for it to end. Safe to call from the UI thread.</summary>
     /// <returns>null when there was nothing to do.</returns>
-    public static async Task<List<ItemResult>?> Run(Func<string, (ExistsKind, bool)> askExists)
+    public static async Task<List<ItemResult>?> Run(Func<string, (ExistsKind, bool)>? askExists)
     {
         // Busy includes an add in progress, so a run never starts while the list is still growing.
         if (!Allowed() || Busy) return null;

@@ -97,7 +97,7 @@ public sealed class JobTests : CleanSession
         Action progress = () => heldDuring |= KeepAwake.Held;
         Session.ProgressChanged += progress;
         List<ItemResult>? results;
-        try { results = await Session.Run(null!); }
+        try { results = await Session.Run(null); }
         finally { Session.ProgressChanged -= progress; }
 
         var r = Assert.Single(results!);
@@ -150,7 +150,7 @@ public sealed class JobTests : CleanSession
         Session.SetRecipe(recipe, "");
         await Session.Add([source]);
 
-        var r = (await Session.Run(null!))!.Single();
+        var r = (await Session.Run(null))!.Single();
         Assert.Equal((Verdict.Done, source, true), (r.Verdict, r.Output, r.ReplacedOriginal));
         Assert.True(new FileInfo(source).Length < before);
         Assert.Equal(before, new FileInfo(Trashed("replace.webm")).Length);
@@ -163,7 +163,7 @@ public sealed class JobTests : CleanSession
         Session.SetRecipe(new Recipe { Goal = GoalKind.Quality, Quality = QualityLevel.Identical, Codec = Codec.Av1, Container = ContainerKind.Mkv }, "");
         await Session.Add([source]);
 
-        var r = (await Session.Run(null!))!.Single();
+        var r = (await Session.Run(null))!.Single();
         Assert.Equal((Verdict.Kept, ""), (r.Verdict, r.Output));
         Assert.StartsWith("The result came out at", r.Reason);
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(source)!, "tiny-squeezed.mkv")));
@@ -181,7 +181,7 @@ public sealed class JobTests : CleanSession
         Session.SetRecipe(recipe, "");
         var items = await Session.Add([first, second]);
 
-        var run = Session.Run(null!);
+        var run = Session.Run(null);
         await Until(() => Session.Current?.Progress?.Fraction > 0);
         var control = Session.Control!;
         Assert.True(KeepAwake.Held);

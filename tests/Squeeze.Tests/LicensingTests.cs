@@ -55,7 +55,7 @@ public sealed class LicensingTests : IDisposable
             Assert.Equal(LicenceState.TrialExpired, Licensing.Status.State);
             Assert.False(Licensing.Full);
             Assert.Empty(await Session.Add([World.Video("after-the-end.webm", 1)]));
-            Assert.Null(await Session.Run(null!));
+            Assert.Null(await Session.Run(null));
             Assert.Equal(ItemState.Waiting, waiting.State);
         }
         finally

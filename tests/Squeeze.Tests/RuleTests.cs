@@ -97,12 +97,12 @@ public sealed class RuleTests : CleanSession
         var blank = Vp9();
         blank.Output = OutputKind.Folder;
         Session.SetRecipe(blank, "");
-        Assert.Null(await Session.Run(null!));
+        Assert.Null(await Session.Run(null));
         Assert.Equal("Choose the folder the results go in, or put them beside the originals.", Session.Message);
 
         Session.SetRecipe(Vp9(GoalKind.Quality), "");
         Runner.FreeSpaceOf = _ => 1_000;
-        var r = (await Session.Run(null!))!.Single();
+        var r = (await Session.Run(null))!.Single();
         Assert.Equal(Verdict.Failed, r.Verdict);
         Assert.StartsWith("There is not enough free space", r.Reason);
         Assert.Equal(ItemState.Failed, item.State);
