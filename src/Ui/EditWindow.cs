@@ -1,8 +1,6 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Squeeze.Core;
 
@@ -221,13 +219,7 @@ public sealed class EditWindow : Window
         {
             var bytes = await Probe.Frame(_item.Info, at, 1280, 720, cancel.Token);
             if (cancel.IsCancellationRequested || bytes.Length == 0) return;
-            var picture = new BitmapImage();
-            picture.BeginInit();
-            picture.CacheOption = BitmapCacheOption.OnLoad;
-            picture.StreamSource = new MemoryStream(bytes);
-            picture.EndInit();
-            picture.Freeze();
-            _frame.Source = picture;
+            _frame.Source = Kit.Picture(bytes);
         }
         catch (OperationCanceledException) { }
         // Without a picture the edits still work; the reason goes to the log.

@@ -121,15 +121,7 @@ internal sealed class VideoRow : Grid
         if (!_thumbSet && item.Thumb is { } thumb)
             try
             {
-                var picture = new BitmapImage();
-                picture.BeginInit();
-                // OnLoad reads the whole stream during EndInit, and Freeze makes the bitmap
-                // read-only so it can be shared across threads.
-                picture.CacheOption = BitmapCacheOption.OnLoad;
-                picture.StreamSource = new MemoryStream(thumb);
-                picture.EndInit();
-                picture.Freeze();
-                _thumb.Source = picture;
+                _thumb.Source = Kit.Picture(thumb);
                 _thumbSet = true;
             }
             catch (Exception ex) when (ex is NotSupportedException or IOException or ArgumentException) { }
