@@ -79,7 +79,7 @@ public partial class App : Application
 
         // When the data folder is overridden, the names carry a hash of it, so
         // two copies opened against different data never answer each other.
-        String qualifier = Paths.Overridden ? "." + Math.Abs(StringComparer.OrdinalIgnoreCase.GetHashCode(Paths.DataDir)) : "";
+        String qualifier = Paths.Overridden ? "." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Paths.DataDir.ToUpperInvariant())))[..8] : "";
         // Ownership is held for the life of the process and never released, so a later launch sees
         // the mutex taken until this copy exits.
         _single = new Mutex(false, @"Local\Squeeze.Window" + qualifier);
@@ -172,7 +172,7 @@ public partial class App : Application
         _window.Closed += (_, _) => Shutdown();
 
         // The presets are exported through the trial-ended screen, as its button would, when the
-        // window is locked; the screen's message says where they went, or why not.
+        // window is locked; the log says where they went, or why not.
         if (Arg("--lock-export") is { } exportTo && _window.Locked && _window.Content is TrialEndedScreen screen)
             try { Directory.CreateDirectory(exportTo); Log.Write("Lock export: " + screen.ExportTo(exportTo)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { Log.Write("Lock export: could not save there: " + ex.Message); }

@@ -258,6 +258,8 @@ public sealed class SampleWindow : Window
 		_meter.Visibility = Visibility.Visible;
 		_meter.Set(0, null);
 		_status.Text = "Encoding the sample…"; _status.Foreground = Kit.Dim;
+		// A clean sample before this one may have collapsed the line.
+		_status.Visibility = Visibility.Visible;
 		double at = _spot.Value;
 		double seconds = Math.Min(_seconds, _plan.Duration);
 
