@@ -381,6 +381,11 @@ public sealed class SampleWindow : Window
 
 	private void Play(string file, Plan plan, double at, double seconds, int w, int h, double fps)
 	{
+		// Each player has a stop of its own: it is stopped once it is no longer _player, so the
+		// reset for the next player cannot revive it. The test runs on the window's thread
+		// too, hence the thread noted here rather than Thread.CurrentThread there.
+		Thread me = Thread.CurrentThread;
+		bool Stopped() => _stop || _player != me;
 		byte[] before = new byte[w * h * 4], after = new byte[w * h * 4];
 		// Loop: a spot is often only a couple of seconds, and one pass is too brief
 		// to judge a fade or see whether a shake comes back.
@@ -388,16 +393,16 @@ public sealed class SampleWindow : Window
 		// The encoded file only needs scaling to the display size, plus tone mapping when HDR is
 		// kept, so both sides are compared the same way.
 		string right = $"scale={w}:{h}:flags=bicubic" + (plan.HdrKept ? "," + Plan.ToneMapFor(plan.Info) : "");
-		while (!_stop)
+		while (!Stopped())
 		{
 			using var a = new FramePipe(plan.Info.Path, at, seconds, left, w, h);
 			using var b = new FramePipe(file, 0, 0, right, w, h);
 			var clock = Stopwatch.StartNew();
 			int frame = 0;
-			while (!_stop)
+			while (!Stopped())
 			{
-				while (_paused && !_stop) Thread.Sleep(30);
-				if (_stop) break;
+				while (_paused && !Stopped()) Thread.Sleep(30);
+				if (Stopped()) break;
 				long t0 = clock.ElapsedMilliseconds;
 				// Both pipes are read in step, one frame each; whichever file ends first ends the
 				// pass, and the loop then starts both pipes again from the top.
@@ -407,10 +412,10 @@ public sealed class SampleWindow : Window
 				{
 					Dispatcher.Invoke(() =>
 					{
-						// Close has been asked for: the window and its bitmaps are going
-						// away, and a frame still queued from before must not be written
-						// to them.
-						if (_stop || _before == null || _before.PixelWidth != w) return;
+						// Close has been asked for, or a newer player has taken over: the
+						// bitmaps are going away or are the new player's, and a frame still
+						// queued from before must not be written to them.
+						if (Stopped() || _before == null || _before.PixelWidth != w) return;
 						_before.WritePixels(new Int32Rect(0, 0, w, h), before, w * 4, 0);
 						_after.WritePixels(new Int32Rect(0, 0, w, h), after, w * 4, 0);
 						_frame = index;
