@@ -24,7 +24,10 @@ public sealed class BeforeAfter : FrameworkElement
         ClipToBounds = true;
         Focusable = true;
         Cursor = Cursors.SizeWE;
-        Kit.ThemeChanged += InvalidateVisual;
+        // Held only while shown: the event is static, so a closed window's pane would otherwise
+        // be kept alive and redrawn on every theme change.
+        Loaded += (_, _) => Kit.ThemeChanged += InvalidateVisual;
+        Unloaded += (_, _) => Kit.ThemeChanged -= InvalidateVisual;
     }
 
     private double _split = 0.5;
@@ -296,9 +299,11 @@ public sealed class BeforeAfter : FrameworkElement
         else if (_panning)
         {
             // Dragging moves the picture with the pointer: the centre moves the other way, by the
-            // drag as a fraction of the picture's size.
-            _centre = new(_grabCentre.X - (p.X - _grab.X) / a.Width,
-                          _grabCentre.Y - (p.Y - _grab.Y) / a.Height);
+            // drag as a fraction of the picture's size. The drag is measured on the whole control,
+            // so crossing into the other pane of a side by side view does not jump.
+            var at = e.GetPosition(this);
+            _centre = new(_grabCentre.X - (at.X - _grab.X) / a.Width,
+                          _grabCentre.Y - (at.Y - _grab.Y) / a.Height);
             InvalidateVisual();
         }
         else
@@ -328,7 +333,7 @@ public sealed class BeforeAfter : FrameworkElement
         else
         {
             _panning = true;
-            _grab = p;
+            _grab = e.GetPosition(this);
             _grabCentre = _centre;
         }
         CaptureMouse();

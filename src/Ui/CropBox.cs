@@ -132,8 +132,10 @@ internal sealed class CropBox : FrameworkElement
             // the corner opposite the one being dragged stays put
             bool left = _grab is 0 or 2, top = _grab is 0 or 1;
             double fix_x = left ? _start.Right : _start.Left, fix_y = top ? _start.Bottom : _start.Top;
-            double mov_x = Math.Clamp((left ? _start.Left : _start.Right) + dx, 0, VideoW);
-            double mov_y = Math.Clamp((top ? _start.Top : _start.Bottom) + dy, 0, VideoH);
+            // The moving corner stays on its own side of the fixed one, so a drag past it stops
+            // there rather than turning the box over onto the far side.
+            double mov_x = Math.Clamp((left ? _start.Left : _start.Right) + dx, left ? 0 : fix_x, left ? fix_x : VideoW);
+            double mov_y = Math.Clamp((top ? _start.Top : _start.Bottom) + dy, top ? 0 : fix_y, top ? fix_y : VideoH);
             // The 32-pixel minimum applies before the ratio step, so one side can still end up
             // under 32.
             double w = Math.Max(32, Math.Abs(mov_x - fix_x));

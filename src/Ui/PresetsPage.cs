@@ -165,10 +165,11 @@ public sealed class PresetsPage : PageBase
                 // preset.Pinned is the value from before the toggle, which is why the message
                 // below reads the other way round.
                 Session.Data.PinPreset(preset.Id, !preset.Pinned);
-                SyncSendTo();
                 Refresh();
                 Say(preset.Pinned ? $"\"{preset.Name}\" is no longer in the Send to menu."
                     : $"\"{SendTo.PresetEntry(preset.Name)}\" is in the Send to menu now.");
+                // After the note, so a failure's note replaces it rather than being overwritten.
+                SyncSendTo();
             };
             rename.Click += (_, _) =>
             {
@@ -184,10 +185,11 @@ public sealed class PresetsPage : PageBase
                 if (!name.Equals(preset.Name, StringComparison.OrdinalIgnoreCase) &&
                     Session.Data.Preset(name) is not null) { Say("There is already a preset of that name.", true); return; }
                 Session.Data.RenamePreset(preset.Id, name);
-                // Only pinned presets have a menu entry whose name must follow the rename.
-                if (preset.Pinned) SyncSendTo();
                 Refresh();
                 Say($"Renamed to \"{name}\".");
+                // Only pinned presets have a menu entry whose name must follow the rename. The
+                // sync comes after the note, so a failure's note replaces it.
+                if (preset.Pinned) SyncSendTo();
             };
             export.Click += (_, _) => Export(new[] { preset }, preset.Name);
             delete.Click += (_, _) =>
@@ -198,11 +200,11 @@ public sealed class PresetsPage : PageBase
                                    : "The preset is removed from Squeeze. Videos it was used on are not affected.",
                     "Delete")) return;
                 Session.Data.DeletePreset(preset.Id);
-                // Removes the deleted preset's entry from the menu; unpinned presets never had
-                // one.
-                if (preset.Pinned) SyncSendTo();
                 Refresh();
                 Say($"Deleted \"{preset.Name}\".");
+                // Removes the deleted preset's entry from the menu; unpinned presets never had
+                // one. After the note, so a failure's note replaces it.
+                if (preset.Pinned) SyncSendTo();
             };
 
             var card = Kit.Card(Kit.Stack(4, tag, head, settings, new System.Windows.Controls.Border { Height = 6 },
