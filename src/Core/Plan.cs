@@ -35,10 +35,10 @@ public sealed class Plan
 	public bool HdrKept, ToneMapped;
 
 	/// <summary>
-	/// Video bitrate implied by the predicted total once audio and overhead are taken off; the
-	/// duration is rounded to whole seconds and at least 1, so a clip under a second divides by 1.
+	/// Video bitrate implied by the predicted total once audio and overhead are taken off, over
+	/// the exact duration, so a short clip's rate is not misstated.
 	/// </summary>
-	public long PredictedVideoBitrate => Duration > 0 ? Math.Max(0, (PredictedBytes - AudioBytes - OverheadBytes) * 8 / (long)Math.Max(1, Math.Round(Duration))) : 0;
+	public long PredictedVideoBitrate => Duration > 0 ? Math.Max(0, (long)((PredictedBytes - AudioBytes - OverheadBytes) * 8 / Duration)) : 0;
 
 	// ---- How many bits per pixel a given size of picture needs ------------------
 
@@ -280,7 +280,8 @@ public sealed class Plan
 
 		// The picture as the player shows it: the crop, then the turn.
 		double picW = info.Width, picH = info.Height;
-		if (edits.Cropped) { picW = Math.Clamp(edits.CropW, 16, info.Width); picH = Math.Clamp(edits.CropH, 16, info.Height); }
+		// The crop is floored to even sizes, as its filter is, so the two agree.
+		if (edits.Cropped) { picW = Math.Clamp(edits.CropW, 16, info.Width) / 2 * 2; picH = Math.Clamp(edits.CropH, 16, info.Height) / 2 * 2; }
 		if (edits.Rotate is 90 or 270) (picW, picH) = (picH, picW);
 
 		// A maximum never makes something bigger.

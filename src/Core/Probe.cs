@@ -245,8 +245,9 @@ public static class Probe
         if (info.Fps <= 0 || info.Fps > 1000) { info.Fps = 30; info.Vfr = true; info.FpsRatio = ""; }
 
         if (info.Duration <= 0) info.Duration = Num(v, "duration");
-        if (info.Duration <= 0 && TimeSpan.TryParse(Tag(v, "DURATION", "DURATION-eng"), CultureInfo.InvariantCulture, out var dur))
-            info.Duration = dur.TotalSeconds;           // MKV usually stores it as a tag
+        // MKV usually stores it as a tag, to nine decimals; a TimeSpan takes no more than seven.
+        if (info.Duration <= 0 && TimeSpan.TryParse(System.Text.RegularExpressions.Regex.Replace(Tag(v, "DURATION", "DURATION-eng"), @"(\.\d{7})\d+$", "$1"), CultureInfo.InvariantCulture, out var dur))
+            info.Duration = dur.TotalSeconds;
         // A length of 0 would break the bitrate division below, so the file is rejected here.
         if (info.Duration <= 0) { info.Problem = "The file does not say how long the video is, which usually means it is cut off or damaged."; return; }
         // For example, 50 MB over 100 s gives about 4 Mbps.
@@ -268,6 +269,9 @@ public static class Probe
         // subsampling.
         var chain = $"scale=w='min({maxWidth},iw)':h='min({maxHeight},ih)':force_original_aspect_ratio=decrease:force_divisible_by=2";
         // Tone mapping has to run before scaling, or HDR frames come out washed out.
+        // Non-square pixels are first stretched to the shown size, as the plan does, or the picture
+        // would come out squashed once it is marked square below. A turn keeps the pixel count.
+        if (info.Width * info.Height != info.CodedWidth * info.CodedHeight) chain = $"scale={info.Width}:{info.Height}," + chain;
         if (info.Hdr != HdrKind.None) chain = Plan.ToneMapFor(info) + "," + chain;
         args.AddRange(["-vf", chain + ",setsar=1", "-f", "image2pipe", "-c:v", exact ? "png" : "mjpeg"]);
         if (!exact) args.AddRange(["-q:v", "3"]);

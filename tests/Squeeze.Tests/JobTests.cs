@@ -47,6 +47,17 @@ public sealed class JobTests : CleanSession
         Assert.Equal(2, item.Info.Duration, 1);
         await Until(() => item.Thumb != null);
         Assert.Equal([0xFF, 0xD8], item.Thumb![..2]);   // a JPEG
+
+        // A Matroska file whose only length is the streams' DURATION tags, with nine decimals:
+        // the segment's Duration is made a Void of the same size, and each tag half a second more.
+        var mkv = World.Video("tagged.mkv", folder: Folder("tagged"));
+        var bytes = File.ReadAllBytes(mkv);
+        int at = bytes.AsSpan().IndexOf([(byte)0x44, (byte)0x89, (byte)0x88]);
+        bytes[at] = 0xEC; bytes[at + 1] = 0x89; Array.Clear(bytes, at + 2, 9);
+        var text = System.Text.Encoding.Latin1.GetString(bytes);
+        for (int i = text.IndexOf("00:00:02.0"); i >= 0; i = text.IndexOf("00:00:02.0", i + 1)) bytes[i + 9] = (byte)'5';
+        File.WriteAllBytes(mkv, bytes);
+        Assert.Equal(2.5, Probe.Read(mkv).Duration, 1);
     }
 
     [Fact]
