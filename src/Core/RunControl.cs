@@ -18,7 +18,7 @@ public sealed class RunControl
 
     public CancellationToken Token => _stop.Token;
     public bool Cancelled => _stop.IsCancellationRequested;
-    /// <summary>Set by Skip; the run clears it once the video has been skipped.</summary>
+    /// <summary>Set by Skip; the run clears it once the video has been skipped, or is over.</summary>
     public volatile bool SkipCurrent;
     public bool Paused { get; private set; }
 

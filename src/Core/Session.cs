@@ -263,6 +263,8 @@ public static class Session
     {
         // A file that could not be read stays skipped; requeueing it would only fail again.
         if (item.State == ItemState.Working || item.HasProblem) return;
+        // A replaced original is the result now, so the file is read afresh before it is planned.
+        if (item.Result?.ReplacedOriginal == true) item.Info = Probe.Read(item.Path);
         item.State = ItemState.Waiting;
         item.Status = item.Tone = "";
         item.Result = null;
@@ -496,6 +498,9 @@ public static class Session
                 var r = await Task.Run(() => Runner.Run(item, recipe, control,
                     p => Post(() => { item.Progress = p; ProgressChanged?.Invoke(); }),
                     part => Data.JournalStart(item.Path, part)));
+                // A skip that came once the encode was over, while the result was checked or
+                // saved, ends with this video rather than throwing away the next one's encode.
+                control.SkipCurrent = false;
 
                 // The item is off the journal now, either way, so the crash recovery can
                 // never report a video that was not being squeezed as interrupted.

@@ -165,6 +165,11 @@ public sealed class JobTests : CleanSession
         Assert.Equal((Verdict.Done, source, true), (r.Verdict, r.Output, r.ReplacedOriginal));
         Assert.True(new FileInfo(source).Length < before);
         Assert.Equal(before, new FileInfo(Trashed("replace.webm")).Length);
+
+        // Run again, the video is the result now, and is planned from it.
+        var item = Session.Items.Single();
+        Session.Requeue(item);
+        Assert.Equal(new FileInfo(source).Length, item.Info.Bytes);
     }
 
     [Fact]
