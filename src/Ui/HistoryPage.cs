@@ -95,9 +95,11 @@ public sealed class HistoryPage : PageBase
                 Session.SetRecipe(recipe, h.Label, edited: false);
                 Kit.Navigate?.Invoke("Videos");
                 // Each added item gets a clone of the stored edits, so changes on the Videos page
-                // do not alter this history entry's copy.
+                // do not alter this history entry's copy. The output already has them, so it
+                // comes in without any, or a trim or turn would be made twice.
+                bool original = source == h.Path && !h.Path.Equals(h.Output, StringComparison.OrdinalIgnoreCase);
                 if (File.Exists(source)) await Session.Add([source], false, _ =>
-                    (null, edits.Clone()));
+                    (null, original ? edits.Clone() : new Edits()));
                 Session.Say($"Loaded the settings used on {h.Name} on {Fmt.Local(h.Ts):d MMM yyyy}.");
             };
 

@@ -297,7 +297,11 @@ public sealed class VideosPage : PageBase
         // that one video.
         if (!Session.Allowed() || item.State != ItemState.Waiting || item.HasProblem) return;
         var dialog = new EditWindow(Window.GetWindow(this), item);
-        if (dialog.ShowDialog() == true) { item.Edits = dialog.Result; Session.Replan(item); }
+        if (dialog.ShowDialog() != true) return;
+        // The queue goes on behind the window: a video that started meanwhile was planned with
+        // the old edits, so new ones would be shown but never used.
+        if (item.State != ItemState.Waiting) { Session.Say($"\"{item.Name}\" had already started, so the edits were not used.", true); return; }
+        item.Edits = dialog.Result; Session.Replan(item);
     }
 
     public SampleWindow? OpenSample(Item item, bool show = true)
