@@ -268,10 +268,10 @@ public static class Probe
         // Never scales up, and keeps even sizes, which the JPEG encoder needs for chroma
         // subsampling.
         var chain = $"scale=w='min({maxWidth},iw)':h='min({maxHeight},ih)':force_original_aspect_ratio=decrease:force_divisible_by=2";
-        // Tone mapping has to run before scaling, or HDR frames come out washed out.
         // Non-square pixels are first stretched to the shown size, as the plan does, or the picture
         // would come out squashed once it is marked square below. A turn keeps the pixel count.
         if (info.Width * info.Height != info.CodedWidth * info.CodedHeight) chain = $"scale={info.Width}:{info.Height}," + chain;
+        // Tone mapping has to run before scaling, or HDR frames come out washed out.
         if (info.Hdr != HdrKind.None) chain = Plan.ToneMapFor(info) + "," + chain;
         args.AddRange(["-vf", chain + ",setsar=1", "-f", "image2pipe", "-c:v", exact ? "png" : "mjpeg"]);
         if (!exact) args.AddRange(["-q:v", "3"]);

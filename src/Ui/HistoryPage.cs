@@ -97,7 +97,7 @@ public sealed class HistoryPage : PageBase
                 // Each added item gets a clone of the stored edits, so changes on the Videos page
                 // do not alter this history entry's copy. The output already has them, so it
                 // comes in without any, or a trim or turn would be made twice.
-                bool original = source == h.Path && !h.Path.Equals(h.Output, StringComparison.OrdinalIgnoreCase);
+                bool original = !source.Equals(h.Output, StringComparison.OrdinalIgnoreCase);
                 if (File.Exists(source)) await Session.Add([source], false, _ =>
                     (null, original ? edits.Clone() : new Edits()));
                 Session.Say($"Loaded the settings used on {h.Name} on {Fmt.Local(h.Ts):d MMM yyyy}.");
